@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MicrobiologyExpansion;
 using UnityEngine;
 
 /// <summary>
@@ -288,12 +289,12 @@ using UnityEngine;
                 delegate(Microbe m) { return m.name.Equals(microbeName.Trim(), StringComparison.OrdinalIgnoreCase); });
             if (microbe == null) continue;
 
-            // Counts relations from microbes processed earlier that point at this one. Microbes
-            // from this same batch are skipped.
+            // Counts relations from processed microbes that point at this one. Batch-mates queued
+            // after it are skipped: the first loop already counted those.
             foreach (Microbe other in MicrobiologyDatabase.Instance.AllMicrobes)
             {
                 if (!MicrobiologyDatabase.Instance.IsMicrobeProcessed(other)) continue;
-                if (queue.Contains(other.name)) continue; // processed both in the same session
+                if (queue.IndexOf(other.name) > queue.IndexOf(microbe.name)) continue;
 
                 if (other.trophicRelations.Contains(microbe.name))
                     relationsRevealed++;

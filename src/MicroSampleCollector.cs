@@ -172,6 +172,12 @@ public class MicroSampleCollector : PartModule
         // The sample is kept in this part's own container so it travels with the kerbal; the shown
         // counting helpers only look here.
         ModuleScienceContainer container = part.FindModuleImplementing<ModuleScienceContainer>();
+        if (container == null)
+        {
+            // No existing container — add a simple one via AddModule
+            part.AddModule("ModuleScienceContainer", false);
+            container = part.FindModuleImplementing<ModuleScienceContainer>();
+        }
         if (container != null)
         {
             container.AddData(sample);
@@ -184,20 +190,7 @@ public class MicroSampleCollector : PartModule
             string bioKerbalName = null;
             List<ProtoCrewMember> bioCrew = vessel.GetVesselCrew();
             if (bioCrew != null && bioCrew.Count > 0) bioKerbalName = bioCrew[0].name;
-            // Discovery is registered only on this branch; a sample stored through the
-            // added-container branch records none.
             MicrobiologyDatabase.Instance.RegisterDiscovery(pick, biomeName, bioKerbalName);
-        }
-        else
-        {
-            // No existing container — add a simple one via AddModule
-            part.AddModule("ModuleScienceContainer", false);
-            container = part.FindModuleImplementing<ModuleScienceContainer>();
-            if (container != null)
-                container.AddData(sample);
-            int count = SampleCount();
-            sampleStatus = count == 1 ? "1 sample: " + pick.name : $"{count} samples held";
-            ScreenMessages.PostScreenMessage($"<color=lime>Sample collected: <b>{pick.name}</b></color>", 5f, ScreenMessageStyle.UPPER_CENTER);
         }
 
         UpdateUI();

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using KSP.UI.Screens;
+using MicrobiologyExpansion;
 using UnityEngine;
 
 [KSPAddon(KSPAddon.Startup.MainMenu, true)]

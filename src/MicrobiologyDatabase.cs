@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MicrobiologyExpansion;
 using UnityEngine;
 
 [KSPAddon(KSPAddon.Startup.MainMenu, true)]
@@ -510,8 +511,12 @@ public class MicrobiologyDatabase : MonoBehaviour
 
     public void ShowCodexUI()
     {
+        // Opens the codex; closing an open one first rebuilds it with the latest data.
         if (MicrobiologyCodexUI.Instance != null)
-            MicrobiologyCodexUI.Instance.ToggleCodex();
+        {
+            MicrobiologyCodexUI.Instance.CloseCodex();
+            MicrobiologyCodexUI.Instance.OpenCodex();
+        }
     }
 
     public void DebugDiscoverAllMicrobes()

@@ -548,17 +548,10 @@ namespace MicrobiologyExpansion
                     list.Sort((a, b) => b.HazardSortKey.CompareTo(a.HazardSortKey));
                     break;
                 case SortMode.Discovery:
-                    // Microbes with no discovery date go last. The rest are ordered by comparing
-                    // the date strings in descending order, so this ranks newest first only as far
-                    // as the string format sorts the same way as the dates.
-                    list.Sort((a, b) => {
-                        string dateA = MicrobiologyDatabase.Instance.GetDiscoveryDate(a);
-                        string dateB = MicrobiologyDatabase.Instance.GetDiscoveryDate(b);
-                        if (dateA == null && dateB == null) return 0;
-                        if (dateA == null) return 1;
-                        if (dateB == null) return -1;
-                        return string.Compare(dateB, dateA, StringComparison.OrdinalIgnoreCase);
-                    });
+                    // The discovered list holds species in the order they were found, so a higher
+                    // index is newer; undiscovered microbes (index -1) go last.
+                    list.Sort((a, b) => MicrobiologyDatabase.Instance.DiscoveredMicrobes.IndexOf(b)
+                        .CompareTo(MicrobiologyDatabase.Instance.DiscoveredMicrobes.IndexOf(a)));
                     break;
             }
 
