@@ -29,11 +29,13 @@ internal static class World
         ResearchAndDevelopment.Reset();
         ScreenMessages.Posted.Clear();
         AssemblyLoader.loadedAssemblies.Clear();
+        AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(typeof(Microbe).Assembly));
         ApplicationLauncher.Instance = new ApplicationLauncher();
         ResearchAndDevelopment.Instance = new ResearchAndDevelopment();
         HighLogic.CurrentGame = new Game();
         HighLogic.LoadedScene = scene;
         Planetarium.UniversalTime = 0;
+        Time.time = 60f;
         foreach (string folder in folders.Length > 0 ? folders : new[] { GameData, TestData })
             GameDatabase.Instance.LoadFolder(folder);
     }
@@ -74,4 +76,10 @@ internal static class World
     public static PopupDialog Codex => PopupDialog.Open.SingleOrDefault();
 
     public static string CodexText => string.Join("\n", Codex.Texts());
+
+    /// <summary>The codex entries' names, in the order shown.</summary>
+    public static string[] CodexNames => Codex.Texts().Where(t => t.StartsWith("<b>") && !t.StartsWith("<b><"))
+        .Select(t => t.Substring(3, t.IndexOf("</b>") - 3)).ToArray();
+
+    public static void Click(PartModule module, string eventName) => module.Events[eventName].Invoke();
 }

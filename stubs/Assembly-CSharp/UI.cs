@@ -3,6 +3,7 @@
 // tree of items for the host to read (Texts) and click (Click).
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -131,7 +132,7 @@ public class PopupDialog : MonoBehaviour
     public List<string> Texts() => Items()
         .Select(i => (i as DialogGUILabel)?.text ?? (i as DialogGUIButton)?.text).Where(t => t != null).ToList();
 
-    /// <summary>Host side: clicks the first button whose text holds the words given.</summary>
-    public void Click(string words) =>
-        Items().OfType<DialogGUIButton>().First(b => b.text.Contains(words)).onOptionSelected();
+    /// <summary>Host side: clicks the first button that reads the words given, markup and brackets aside.</summary>
+    public void Click(string words) => Items().OfType<DialogGUIButton>()
+        .First(b => Regex.Replace(b.text, @"<[^>]*>|\[|\]", "") == words).onOptionSelected();
 }
