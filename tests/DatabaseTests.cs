@@ -14,6 +14,7 @@ public class DatabaseTests
             "    trophicRelations = A, B,,C\n}\nMICROBE\n{\n    scienceValue = -3\n    situation = Sideways\n" +
             "    hazardLevel = Deadly\n}\n");
         World.Start(GameScenes.MAINMENU, folder);
+        Directory.Delete(folder, true);
 
         World.AddOn<MicrobiologyDatabase>();
 

@@ -49,11 +49,8 @@ public class DialogGUIFlexibleSpace : DialogGUIBase
 
 public class DialogGUIImage : DialogGUIBase
 {
-    public Texture image;
-
     public DialogGUIImage(Vector2 size, Vector2 position, Color tint, Texture image)
     {
-        this.image = image;
     }
 }
 
@@ -96,12 +93,10 @@ public class DialogGUIScrollList : DialogGUIBase
 
 public class MultiOptionDialog
 {
-    public string name;
     public DialogGUIBase[] Options;
 
     public MultiOptionDialog(string name, string msg, string windowTitle, UISkinDef skin, Rect rct, params DialogGUIBase[] options)
     {
-        this.name = name;
         Options = options;
     }
 }

@@ -57,14 +57,12 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
+        private readonly int width;
         private readonly Color[] pixels;
-        public int width { get; }
-        public int height { get; }
 
         public Texture2D(int width, int height)
         {
             this.width = width;
-            this.height = height;
             pixels = new Color[width * height];
         }
 
