@@ -55,20 +55,15 @@ namespace UnityEngine
     {
     }
 
+    /// <summary>Nothing is drawn, so the pixels set are not kept.</summary>
     public class Texture2D : Texture
     {
-        private readonly int width;
-        private readonly Color[] pixels;
-
         public Texture2D(int width, int height)
         {
-            this.width = width;
-            pixels = new Color[width * height];
         }
 
         public void SetPixel(int x, int y, Color color)
         {
-            pixels[y * width + x] = color;
         }
 
         public void Apply()
