@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -66,9 +67,9 @@ public class MicroBioscanModule : PartModule
             }
 
             float chance;
-            // The parse uses the current culture. Unparseable values are dropped without a log
-            // line, so the body gets the fallback.
-            if (float.TryParse(chanceStr, out chance))
+            // Config files write a dot, so the parse ignores the player's locale. Unparseable values
+            // are dropped without a log line, so the body gets the fallback.
+            if (float.TryParse(chanceStr, NumberStyles.Float, CultureInfo.InvariantCulture, out chance))
             {
                 // Clamped into 0..1 so the later Random.value comparison stays meaningful. If a
                 // planet appears twice, the later node wins. The log below prints the unclamped
@@ -225,13 +226,14 @@ public class MicroBioscanModule : PartModule
         if (candidates.Count == 0)
         {
             status = "No life detected";
-            // Advice text for the case where this situation has no microbes. Any gets no hint.
+            // Advice text for the case where this situation has no microbes: it suggests another
+            // situation. Any gets no hint.
             string flavour = currentSituation == SituationRequirement.Surface
-                ? "Try landing or splashing down."
+                ? "Try scanning from orbit."
                 : currentSituation == SituationRequirement.InFlight
-                    ? "Try scanning while flying lower."
+                    ? "Try landing or splashing down."
                     : currentSituation == SituationRequirement.InSpace
-                        ? "Try scanning from orbit."
+                        ? "Try scanning while flying lower."
                         : "";
             ScreenMessages.PostScreenMessage(
                 $"<color=yellow>No microbial activity detected for this situation. {flavour}</color>",

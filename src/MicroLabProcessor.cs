@@ -282,8 +282,8 @@ using UnityEngine;
             }
         }
 
-        // Also count relations in the opposite direction:
-        foreach (string microbeName in queue)
+        // Also count relations in the opposite direction, once for each species in the batch:
+        foreach (string microbeName in queue.Distinct())
         {
             Microbe microbe = MicrobiologyDatabase.Instance.AllMicrobes.Find(
                 delegate(Microbe m) { return m.name.Equals(microbeName.Trim(), StringComparison.OrdinalIgnoreCase); });

@@ -97,9 +97,9 @@ public class MicroSampleCollector : PartModule
             string hint = "";
             switch (situation)
             {
-                case SituationRequirement.Surface: hint = "Try scanning on the surface."; break;
-                case SituationRequirement.InFlight: hint = "Try scanning while flying lower."; break;
-                case SituationRequirement.InSpace: hint = "Try scanning from orbit."; break;
+                case SituationRequirement.Surface: hint = "Try scanning from orbit."; break;
+                case SituationRequirement.InFlight: hint = "Try scanning on the surface."; break;
+                case SituationRequirement.InSpace: hint = "Try scanning while flying lower."; break;
             }
             ScreenMessages.PostScreenMessage($"<color=yellow>No microbial life detectable here. {hint}</color>", 5f, ScreenMessageStyle.UPPER_CENTER);
             return;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 public class Microbe
@@ -38,15 +39,16 @@ public class Microbe
         biomes      = node.GetValue("biomes")      ?? "Any";
         flavorText  = node.GetValue("flavorText")  ?? "No data available.";
         iconPath    = node.GetValue("icon")        ?? "";
-        float.TryParse(node.GetValue("spawnChance"),  out spawnChance);
-        float.TryParse(node.GetValue("scienceValue"), out scienceValue);
+        float.TryParse(node.GetValue("spawnChance"),  NumberStyles.Float, CultureInfo.InvariantCulture, out spawnChance);
+        float.TryParse(node.GetValue("scienceValue"), NumberStyles.Float, CultureInfo.InvariantCulture, out scienceValue);
         // Missing, unparseable, zero or negative science values all become 25.
         if (scienceValue <= 0f) scienceValue = 25f;
         string hazardStr = node.GetValue("hazardLevel") ?? "Safe";
-        // Parsing ignores case; unknown values fall back to Safe and Any.
-        if (!System.Enum.TryParse(hazardStr, true, out hazardLevel)) hazardLevel = HazardLevel.Safe;
+        // Parsing ignores case; unknown values, numbers of no defined level among them, fall back
+        // to Safe and Any.
+        if (!System.Enum.TryParse(hazardStr, true, out hazardLevel) || !System.Enum.IsDefined(typeof(HazardLevel), hazardLevel)) hazardLevel = HazardLevel.Safe;
         string situationStr = node.GetValue("situation") ?? "Any";
-        if (!System.Enum.TryParse(situationStr, true, out situation)) situation = SituationRequirement.Any;
+        if (!System.Enum.TryParse(situationStr, true, out situation) || !System.Enum.IsDefined(typeof(SituationRequirement), situation)) situation = SituationRequirement.Any;
         // Parse trophic relations (comma-separated microbe names this species can prey on)
         string relationStr = node.GetValue("trophicRelations") ?? "";
         trophicRelations.Clear();

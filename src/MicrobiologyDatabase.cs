@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using MicrobiologyExpansion;
 using UnityEngine;
 
@@ -163,14 +164,14 @@ public class MicrobiologyDatabase : MonoBehaviour
         processedMicrobes.Clear();
         TotalMicrobeScienceEarned = 0f;
 
-        // A missing or unreadable total parses to 0.
-        float.TryParse(node.GetValue("totalScienceEarned"), out float savedTotalScience);
+        // A missing or unreadable total parses to 0. Saves write a dot, whatever the player's locale.
+        float.TryParse(node.GetValue("totalScienceEarned"), NumberStyles.Float, CultureInfo.InvariantCulture, out float savedTotalScience);
         TotalMicrobeScienceEarned = savedTotalScience;
 
         foreach (ConfigNode entry in node.GetNodes("DISCOVERY"))
         {
             string microbeName = entry.GetValue("name");
-            double.TryParse(entry.GetValue("timestamp"), out double savedTimestamp);
+            double.TryParse(entry.GetValue("timestamp"), NumberStyles.Float, CultureInfo.InvariantCulture, out double savedTimestamp);
 
             // Names match case-insensitively, and duplicate entries for one species are skipped.
             Microbe found = AllMicrobes.Find(m => m.name.Equals(microbeName, StringComparison.OrdinalIgnoreCase));
@@ -319,7 +320,7 @@ public class MicrobiologyDatabase : MonoBehaviour
             case HazardLevel.Safe:
             default:
                 xpAward = 1f;
-                entryMessage = "MicrobologySafeDiscovery";
+                entryMessage = "MicrobiologySafeDiscovery";
                 break;
         }
 
@@ -368,7 +369,8 @@ public class MicrobiologyDatabase : MonoBehaviour
 
         return AllMicrobes.FindAll(m =>
             (string.IsNullOrEmpty(planetName) || m.homePlanet.Equals(planetName, StringComparison.OrdinalIgnoreCase))
-            && (m.biomes.ToLower().Contains(biomeName.ToLower()) || m.biomes.ToLower().Contains("any"))
+            && Array.Exists(m.biomes.Split(','), b => b.Trim().Equals(biomeName, StringComparison.OrdinalIgnoreCase)
+                || b.Trim().Equals("Any", StringComparison.OrdinalIgnoreCase))
             && (m.situation == SituationRequirement.Any || m.situation == situation));
     }
 

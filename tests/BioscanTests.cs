@@ -35,7 +35,7 @@ public class BioscanTests
         Assert.Equal((10f, 10f), (ResearchAndDevelopment.Instance.Science, World.Database.TotalMicrobeScienceEarned));
         Assert.Equal(("Jeb", "Test Safe/Jeb"), (World.Database.GetDiscoverer(found), heard));
         Assert.Equal(new[] { "Alpha" }, World.Database.GetDiscoveryBiomes(found));
-        Assert.Equal(new[] { "MicrobologySafeDiscovery,Testworld" }, jeb.flightLog.Entries);
+        Assert.Equal(new[] { "MicrobiologySafeDiscovery,Testworld" }, jeb.flightLog.Entries);
         Assert.Equal(970, vessel.resources["ElectricCharge"]);
         Assert.True(World.Said("NEW DISCOVERY: Test Safe") && World.Said("+10 Science"));
         Assert.True(MicrobiologyCodexUI.Instance.IsOpen);
@@ -92,14 +92,19 @@ public class BioscanTests
 
         vessel.mainBody = new CelestialBody("Nowhere");
         World.Click(scanner, "RunBioscan");
-        Assert.Contains("Warning: [Microbiology Expansion] No PLANET_BIOSCAN entry for 'Nowhere', using fallback 0.4.", Debug.Lines);
+        Assert.Contains("Warning: [Microbiology Expansion] No PLANET_BIOSCAN entry for 'Nowhere', using fallback 0,4.", Debug.Lines);
 
-        vessel.mainBody = new CelestialBody("Testworld") { BiomeMap = (lat, lon) => "Alpha" };
-        vessel.situation = Vessel.Situations.ORBITING;
+        // Neither "Alpha" nor "Canyons" is the biome "Alph".
+        vessel.mainBody = new CelestialBody("Testworld") { BiomeMap = (lat, lon) => "Alph" };
         World.Frame(7f);
         World.Click(scanner, "RunBioscan");
         Assert.Equal("No life detected", scanner.status);
         Assert.Contains("Try scanning from orbit.", World.LastMessage);
+        vessel.situation = Vessel.Situations.ORBITING;
+        vessel.resources["ElectricCharge"] = 100;
+        World.Frame(7f);
+        World.Click(scanner, "RunBioscan");
+        Assert.Contains("Try scanning while flying lower.", World.LastMessage);
 
         Object.Destroy(World.Database.gameObject);
         World.Frame(7f);

@@ -93,7 +93,7 @@ public class CollectorTests
         Assert.Contains("Cannot collect samples in this situation.", World.LastMessage);
         bob.vessel.situation = Vessel.Situations.ORBITING;
         World.Click(bob, "CollectSample");
-        Assert.Contains("No microbial life detectable here. Try scanning from orbit.", World.LastMessage);
+        Assert.Contains("No microbial life detectable here. Try scanning while flying lower.", World.LastMessage);
         Assert.Single(Samples(bob));
 
         Object.Destroy(World.Database.gameObject);

@@ -12,14 +12,14 @@ public class DatabaseTests
             "MICROBE\n{\n    name = Full\n    category = Algae\n    homePlanet = Eve\n    biomes = Lowlands\n" +
             "    situation = inspace\n    hazardLevel = HAZARDOUS\n    spawnChance = 0.25\n    scienceValue = 12\n" +
             "    trophicRelations = A, B,,C\n}\nMICROBE\n{\n    scienceValue = -3\n    situation = Sideways\n" +
-            "    hazardLevel = Deadly\n}\n");
+            "    hazardLevel = Deadly\n}\nMICROBE\n{\n    hazardLevel = 7\n    situation = 9\n}\n");
         World.Start(GameScenes.MAINMENU, folder);
         Directory.Delete(folder, true);
 
         World.AddOn<MicrobiologyDatabase>();
 
         Microbe full = World.Database.AllMicrobes[0];
-        Assert.Equal(2, World.Database.AllMicrobes.Count);
+        Assert.Equal(3, World.Database.AllMicrobes.Count);
         Assert.Equal(("Full", "Algae", "Eve", "Lowlands"), (full.name, full.category, full.homePlanet, full.biomes));
         Assert.Equal((0.25f, 12f, 36f), (full.spawnChance, full.scienceValue, full.AdjustedScienceValue));
         Assert.Equal((HazardLevel.Hazardous, SituationRequirement.InSpace), (full.hazardLevel, full.situation));
@@ -28,6 +28,8 @@ public class DatabaseTests
         Assert.Equal(("Unknown Microbe", "Unknown", "Any", 25f), (bare.name, bare.homePlanet, bare.biomes, bare.scienceValue));
         Assert.Equal((HazardLevel.Safe, SituationRequirement.Any), (bare.hazardLevel, bare.situation));
         Assert.Empty(bare.trophicRelations);
+        Microbe numbered = World.Database.AllMicrobes[2];
+        Assert.Equal((HazardLevel.Safe, SituationRequirement.Any, 25f), (numbered.hazardLevel, numbered.situation, numbered.AdjustedScienceValue));
     }
 
     [Fact]

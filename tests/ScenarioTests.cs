@@ -12,7 +12,7 @@ public class ScenarioTests
         MicrobiologyDatabase database = World.AddOn<MicrobiologyDatabase>();
         MicrobiologyScenario scenario = World.AddOn<MicrobiologyScenario>();
         Microbe safe = World.Species("Test Safe");
-        Planetarium.UniversalTime = 5000;
+        Planetarium.UniversalTime = 5000.5;
         database.DiscoverMicrobe(safe, "Alpha", "Jeb");
         database.DiscoverMicrobe(safe, "Delta");
         database.DiscoverMicrobe(World.Species("Mun Mite"));

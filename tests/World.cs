@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using KSP.UI.Screens;
@@ -21,9 +22,11 @@ internal static class World
         return dir;
     }
 
-    /// <summary>A new game in the scene given, with the shipped and test data loaded, and R&D.</summary>
+    /// <summary>A new game in the scene given, with the shipped and test data loaded, and R&D. It runs
+    /// under a locale with a decimal comma, while configs and saves write a dot.</summary>
     public static void Start(GameScenes scene = GameScenes.FLIGHT, params string[] folders)
     {
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
         Engine.Reset();
         GameDatabase.Instance.Clear();
         ResearchAndDevelopment.Reset();

@@ -22,6 +22,8 @@ namespace MicrobiologyExpansion
         
         // Fallback icon path — a neutral silhouette used when an icon can't be loaded.
         private const string UNKNOWN_ICON_PATH = "MicrobiologyExpansion/Icons/unknown_microbe";
+        // Filled stand-ins for icons that failed to load, one per shade, made once and reused.
+        private readonly Dictionary<bool, Texture2D> fallbackIcons = new Dictionary<bool, Texture2D>();
 
         // Scroll position persistence: the scroll rect's vertical normalized position
         // is saved when leaving and restored on the next build.
@@ -567,12 +569,14 @@ namespace MicrobiologyExpansion
             if (tex == null)
             {
                 Debug.LogWarning($"[Microbiology Codex] Failed to load icon: {iconPath} for {microbe.name}");
+                if (fallbackIcons.TryGetValue(isDiscovered, out tex)) return tex;
                 tex = new Texture2D(128, 128);
                 Color fillColor = isDiscovered ? new Color(0.4f, 0.4f, 0.4f) : new Color(0.15f, 0.15f, 0.15f);
                 for (int i = 0; i < 128; i++)
                     for (int j = 0; j < 128; j++)
                         tex.SetPixel(i, j, fillColor);
                 tex.Apply();
+                fallbackIcons[isDiscovered] = tex;
             }
             return tex;
         }
