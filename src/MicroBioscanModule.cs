@@ -228,7 +228,7 @@ public class MicroBioscanModule : PartModule
             status = "No life detected";
             // Advice text for the case where this situation has no microbes: it suggests another
             // situation. Any gets no hint.
-            string flavour = currentSituation == SituationRequirement.Surface
+            string hint = currentSituation == SituationRequirement.Surface
                 ? "Try scanning from orbit."
                 : currentSituation == SituationRequirement.InFlight
                     ? "Try landing or splashing down."
@@ -236,7 +236,7 @@ public class MicroBioscanModule : PartModule
                         ? "Try scanning while flying lower."
                         : "";
             ScreenMessages.PostScreenMessage(
-                $"<color=yellow>No microbial activity detected for this situation. {flavour}</color>",
+                $"<color=yellow>No microbial activity detected for this situation. {hint}</color>",
                 6f, ScreenMessageStyle.UPPER_CENTER);
             return;
         }

@@ -187,10 +187,10 @@ public class MicroSampleCollector : PartModule
             ScreenMessages.PostScreenMessage($"<color=#FFAA00>Return to KSC to recover {science.ToString("F0")} science.</color>", 5f, ScreenMessageStyle.UPPER_CENTER);
 
             // The first crew entry is taken as the collector, matching the scientist check.
-            string bioKerbalName = null;
-            List<ProtoCrewMember> bioCrew = vessel.GetVesselCrew();
-            if (bioCrew != null && bioCrew.Count > 0) bioKerbalName = bioCrew[0].name;
-            MicrobiologyDatabase.Instance.RegisterDiscovery(pick, biomeName, bioKerbalName);
+            string kerbalName = null;
+            List<ProtoCrewMember> crew = vessel.GetVesselCrew();
+            if (crew != null && crew.Count > 0) kerbalName = crew[0].name;
+            MicrobiologyDatabase.Instance.RegisterDiscovery(pick, biomeName, kerbalName);
         }
 
         UpdateUI();

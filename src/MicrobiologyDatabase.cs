@@ -81,10 +81,10 @@ public class MicrobiologyDatabase : MonoBehaviour
                         // (" the whole remainder is used as the name.
                         string microbeAndBiome = title.Substring("Microbe Sample: ".Length);
                         // Parenthesized biome format is " (...)" so extract microbe name before that
-                        int colonIndex = microbeAndBiome.IndexOf(" (");
+                        int parenIndex = microbeAndBiome.IndexOf(" (");
                         // An index of 0 would give an empty name, so that case keeps the whole
                         // remainder instead.
-                        string microbeName = colonIndex > 0 ? microbeAndBiome.Substring(0, colonIndex) : microbeAndBiome;
+                        string microbeName = parenIndex > 0 ? microbeAndBiome.Substring(0, parenIndex) : microbeAndBiome;
 
                         // Counts are keyed by the parsed text, not checked against loaded species,
                         // so unknown names are counted as well.
@@ -305,27 +305,27 @@ public class MicrobiologyDatabase : MonoBehaviour
 
         // Award experience based on hazard level
         float xpAward;
-        string entryMessage;
+        string entryType;
 
         switch (microbe.hazardLevel)
         {
             case HazardLevel.Hazardous:
                 xpAward = 10f;
-                entryMessage = "MicrobiologyHazardousDiscovery";
+                entryType = "MicrobiologyHazardousDiscovery";
                 break;
             case HazardLevel.Risky:
                 xpAward = 5f;
-                entryMessage = "MicrobiologyRiskyDiscovery";
+                entryType = "MicrobiologyRiskyDiscovery";
                 break;
             case HazardLevel.Safe:
             default:
                 xpAward = 1f;
-                entryMessage = "MicrobiologySafeDiscovery";
+                entryType = "MicrobiologySafeDiscovery";
                 break;
         }
 
         // Add to Flight Log
-        crew.flightLog.AddEntry(entryMessage, microbe.homePlanet);
+        crew.flightLog.AddEntry(entryType, microbe.homePlanet);
         // UpdateExperience recalculates experience level from total XP
         crew.UpdateExperience();
 
