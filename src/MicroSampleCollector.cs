@@ -293,9 +293,7 @@ public class MicroSampleCollector : PartModule
         if (vessel == null || !vessel.isEVA) return 0;
         List<ProtoCrewMember> crew = vessel.GetVesselCrew();
         if (crew == null || crew.Count == 0) return 0;
-        // Experience level is a float in the crew record; the cast drops any fraction before the
-        // hazard threshold comparison.
-        return (int)crew[0].experienceLevel;
+        return crew[0].experienceLevel;
     }
 
     /// <summary>

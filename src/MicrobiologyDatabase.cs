@@ -494,22 +494,22 @@ public class MicrobiologyDatabase : MonoBehaviour
     /// <summary>
     /// Count discovered organisms that are actual "Life" (not categorized as "Debris")
     /// </summary>
-    public int DiscoveredLifeCount => DiscoveredMicrobes.FindAll(m => !m.category.Equals("Debris", System.StringComparison.OrdinalIgnoreCase)).Count;
+    public int DiscoveredLifeCount => DiscoveredMicrobes.FindAll(m => !m.category.Equals("Debris", StringComparison.OrdinalIgnoreCase)).Count;
 
     /// <summary>
     /// Count discovered organisms categorized as "Debris"
     /// </summary>
-    public int DiscoveredDebrisCount => DiscoveredMicrobes.FindAll(m => m.category.Equals("Debris", System.StringComparison.OrdinalIgnoreCase)).Count;
+    public int DiscoveredDebrisCount => DiscoveredMicrobes.FindAll(m => m.category.Equals("Debris", StringComparison.OrdinalIgnoreCase)).Count;
 
     /// <summary>
     /// Count total possible organisms that are actual "Life" (not categorized as "Debris")
     /// </summary>
-    public int TotalLifeCount => AllMicrobes.FindAll(m => !m.category.Equals("Debris", System.StringComparison.OrdinalIgnoreCase)).Count;
+    public int TotalLifeCount => AllMicrobes.FindAll(m => !m.category.Equals("Debris", StringComparison.OrdinalIgnoreCase)).Count;
 
     /// <summary>
     /// Count total possible organisms categorized as "Debris"
     /// </summary>
-    public int TotalDebrisCount => AllMicrobes.FindAll(m => m.category.Equals("Debris", System.StringComparison.OrdinalIgnoreCase)).Count;
+    public int TotalDebrisCount => AllMicrobes.FindAll(m => m.category.Equals("Debris", StringComparison.OrdinalIgnoreCase)).Count;
 
     public void ShowCodexUI()
     {

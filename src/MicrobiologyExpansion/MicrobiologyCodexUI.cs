@@ -177,7 +177,7 @@ namespace MicrobiologyExpansion
                     int got = classTallies[cl][0];
                     int tot = classTallies[cl][1];
                     // Debris uses a neutral gray
-                    string color = cl.Equals("Debris", System.StringComparison.OrdinalIgnoreCase) ? "#888888"
+                    string color = cl.Equals("Debris", StringComparison.OrdinalIgnoreCase) ? "#888888"
                                  : (got == tot ? "#88FF88" : "#FFCC44");
                     classParts.Add($"<color={color}>{cl} {got}/{tot}</color>");
                 }
@@ -309,7 +309,7 @@ namespace MicrobiologyExpansion
                             : "";
 
                         int sampleCount          = MicrobiologyDatabase.Instance.GetSampleRecoveryCount(m);
-                        bool isDebris            = m.category.Equals("Debris", System.StringComparison.OrdinalIgnoreCase);
+                        bool isDebris            = m.category.Equals("Debris", StringComparison.OrdinalIgnoreCase);
                         string sampleCountLine = "";
                         // Debris never shows a sample count, lab status or trophic data. A sample
                         // line appears only after at least one recovery.
@@ -432,7 +432,7 @@ namespace MicrobiologyExpansion
         /// the layout pass has run; restoring in the same frame would find every height zero and
         /// set nothing.
         /// </summary>
-        private System.Collections.IEnumerator RestoreScrollNextFrame()
+        private IEnumerator RestoreScrollNextFrame()
         {
             yield return null;
             if (codexDialog == null) yield break;
