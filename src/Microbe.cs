@@ -55,8 +55,7 @@ public class Microbe
         if (!string.IsNullOrEmpty(relationStr))
         {
             // "A, B,,C" yields A, B and C; empty pieces are skipped.
-            string[] relations = relationStr.Split(',');
-            foreach (string rel in relations)
+            foreach (string rel in relationStr.Split(','))
             {
                 string trimmed = rel.Trim();
                 if (!string.IsNullOrEmpty(trimmed))

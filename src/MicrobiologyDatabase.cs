@@ -67,8 +67,7 @@ public class MicrobiologyDatabase : MonoBehaviour
             {
                 if (module.moduleName != "ModuleScienceContainer") continue;
 
-                ConfigNode containerNode = module.moduleValues;
-                foreach (ConfigNode dataNode in containerNode.GetNodes("ScienceData"))
+                foreach (ConfigNode dataNode in module.moduleValues.GetNodes("ScienceData"))
                 {
                     string subjectID = dataNode.GetValue("subjectID") ?? "";
                     if (!subjectID.StartsWith("microbiologySample")) continue;
