@@ -15,7 +15,7 @@ using UnityEngine;
 /// with a small one-time science bonus. Processing can be cancelled at any time;
 /// the samples then remain unprocessed.
 /// </summary>
-    public class MicroLabProcessor : PartModule
+public class MicroLabProcessor : PartModule
 {
     // ── Persistent state ───────────────────────────────────────────────────
     [KSPField(isPersistant = true)]

@@ -138,7 +138,7 @@ public class MicroSampleCollector : PartModule
         ScienceExperiment experiment = ResearchAndDevelopment.GetExperiment(EXPERIMENT_ID);
         if (experiment == null)
         {
-            Debug.LogError("[Microbiology Expansion] EXPERIMENT_DEFINITION 'microbiologySample' not found!");
+            Debug.LogError("[Microbiology Expansion] EXPERIMENT_DEFINITION '" + EXPERIMENT_ID + "' not found!");
             ScreenMessages.PostScreenMessage("[Microbiology] Experiment definition missing. Check MicrobiologyExperiment.cfg.", 5f, ScreenMessageStyle.UPPER_CENTER);
             return;
         }

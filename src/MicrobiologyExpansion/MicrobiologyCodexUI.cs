@@ -188,7 +188,7 @@ namespace MicrobiologyExpansion
 
             dialogItems.Add(new DialogGUISpace(8f));
 
-            // Filters Row 1: Hazard
+            // Hazard filter row
             string txtAll = currentHazardFilter == HazardFilter.All ? "<b><color=#FFFFFF>[All]</color></b>" : "<color=#888888>All</color>";
             string txtSafe = currentHazardFilter == HazardFilter.Safe ? "<b><color=#88FF88>[Safe]</color></b>" : "<color=#888888>Safe</color>";
             string txtRisky = currentHazardFilter == HazardFilter.Risky ? "<b><color=#FFAA00>[Risky]</color></b>" : "<color=#888888>Risky</color>";
