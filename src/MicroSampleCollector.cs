@@ -169,7 +169,7 @@ public class MicroSampleCollector : PartModule
             $"Microbe Sample: {pick.name} ({biomeName}, {bodyName})",
             false, 0u);
 
-        // The sample is kept in this part's own container so it travels with the kerbal; the shown
+        // The sample is kept in this part's own container so it travels with the kerbal; the
         // counting helpers only look here.
         ModuleScienceContainer container = part.FindModuleImplementing<ModuleScienceContainer>();
         if (container == null)

@@ -97,7 +97,7 @@ namespace MicrobiologyExpansion
 
         public void CloseCodex()
         {
-            // This runs first for the same reason: once the dialog is dismissed, its scroll rect
+            // Saved first because once the dialog is dismissed, its scroll rect
             // is gone.
             SaveScrollPosition(); // persist before the dialog is torn down
             if (codexDialog != null)
