@@ -49,10 +49,11 @@ internal static class World
 
     public static Microbe Species(string name) => Database.AllMicrobes.Single(m => m.name == name);
 
+    /// <summary>A crew member in the current game's roster; one made before any game starts is in none.</summary>
     public static ProtoCrewMember Kerbal(string name, string trait = "Scientist", int level = 3)
     {
         ProtoCrewMember kerbal = new ProtoCrewMember(name, trait, level);
-        HighLogic.CurrentGame.CrewRoster.Add(kerbal);
+        HighLogic.CurrentGame?.CrewRoster.Add(kerbal);
         return kerbal;
     }
 
